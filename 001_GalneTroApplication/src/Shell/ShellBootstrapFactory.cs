@@ -1,0 +1,32 @@
+using GalneTro.Domain.Licensing;
+using GalneTro.Domain.Localization;
+using GalneTro.Domain.Runtime;
+
+namespace GalneTro.Application.Shell;
+
+public static class ShellBootstrapFactory
+{
+    /// <summary>
+    /// Each call builds a new state: Hebrew interface, create mode selected, and an unlicensed
+    /// snapshot with no payload that asks for activation.
+    /// </summary>
+    public static ShellBootstrapState CreateDefault() => new(
+        BuildInfo: AppBuildInfo.Current,
+        CurrentLanguage: SupportedLanguage.Hebrew,
+        LicenseSnapshot: new LicenseSnapshot(
+            Status: GalneTro.Domain.Licensing.LicenseStatus.Unlicensed,
+            Payload: null,
+            StatusMessage: "Activation required",
+            DetailMessage: "No active license",
+            null),
+        IsCreateModeSelected: true);
+}
+
+/// <summary>
+/// Starting state of the main window before any user choice or license check.
+/// </summary>
+public sealed record ShellBootstrapState(
+    AppBuildInfo BuildInfo,
+    SupportedLanguage CurrentLanguage,
+    LicenseSnapshot LicenseSnapshot,
+    bool IsCreateModeSelected);

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace GalneTro.Domain.Archives;
+
+/// <summary>
+/// High-level metadata loaded from an encrypted archive before decryption.
+/// </summary>
+public sealed record ArchiveInspection(
+    string ArchivePath,
+    ArchiveHeader Header,
+    IReadOnlyList<string> Entries);
