@@ -155,7 +155,7 @@ internal static class CurrentLicenseArchiveAuthorization
         {
             GalneTro.Domain.Licensing.LicenseStatus.Expired =>
                 $"The current license has expired. Renew or reactivate it before you can {operation}.",
-            GalneTro.Domain.Licensing.LicenseStatus.WrongDevice =>
+            GalneTro.Domain.Licensing.LicenseStatus.DeviceMismatch =>
                 $"This license is bound to a different device. Activate this device before you can {operation}.",
             GalneTro.Domain.Licensing.LicenseStatus.Invalid =>
                 $"The local license cache is invalid. Activate the app again before you can {operation}.",

@@ -121,9 +121,9 @@ public static class CurrentLicenseCacheReader
 
         return tokenState.Status switch
         {
-            GalneTro.Domain.Licensing.LicenseStatus.Valid => "License active",
+            GalneTro.Domain.Licensing.LicenseStatus.Active => "License active",
             GalneTro.Domain.Licensing.LicenseStatus.Expired => "License expired",
-            GalneTro.Domain.Licensing.LicenseStatus.WrongDevice => "Wrong device license",
+            GalneTro.Domain.Licensing.LicenseStatus.DeviceMismatch => "Wrong device license",
             GalneTro.Domain.Licensing.LicenseStatus.Invalid => "License invalid",
             _ => "Activation required"
         };

@@ -7,17 +7,17 @@ namespace GalneTro.Application.Shell;
 public static class ShellBootstrapFactory
 {
     /// <summary>
-    /// Each call builds a new state: Hebrew interface, create mode selected, and an unlicensed
+    /// Each call builds a new state: English interface, create mode selected, and an unlicensed
     /// snapshot with no payload that asks for activation.
     /// </summary>
     public static ShellBootstrapState CreateDefault() => new(
         BuildInfo: AppBuildInfo.Current,
-        CurrentLanguage: SupportedLanguage.Hebrew,
+        CurrentLanguage: SupportedLanguage.English,
         LicenseSnapshot: new LicenseSnapshot(
             Status: GalneTro.Domain.Licensing.LicenseStatus.Unlicensed,
             Payload: null,
-            StatusMessage: "Activation required",
-            DetailMessage: "No active license",
+            StatusText: "Activation required",
+            ValidityText: "No active license",
             null),
         IsCreateModeSelected: true);
 }

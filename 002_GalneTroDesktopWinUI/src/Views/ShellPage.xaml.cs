@@ -704,7 +704,7 @@ public sealed partial class ShellPage : Page
             return StartupSyncFooterText();
         }
 
-        if (_licenseSnapshot.Status != LicenseStatus.Valid)
+        if (_licenseSnapshot.Status != LicenseStatus.Active)
         {
             return _strings.StatusActivationRequired;
         }
@@ -798,7 +798,7 @@ public sealed partial class ShellPage : Page
         };
         // The current code is filled in only for a valid licence. An expired or invalid code is
         // not offered again.
-        if (_licenseSnapshot.Status == LicenseStatus.Valid && !string.IsNullOrWhiteSpace(_licenseSnapshot.AccessCode))
+        if (_licenseSnapshot.Status == LicenseStatus.Active && !string.IsNullOrWhiteSpace(_licenseSnapshot.AccessCode))
         {
             accessCodeBox.Text = _licenseSnapshot.AccessCode!;
         }
@@ -865,7 +865,7 @@ public sealed partial class ShellPage : Page
         // While the first sync is pending, the gate and the activate button stay hidden even
         // though the status is not Valid. Archive actions are still blocked, because
         // RefreshArchiveActionAvailability checks the pending flag separately.
-        var isUnlicensed = snapshot.Status != LicenseStatus.Valid && !_isInitialLicenseSyncPending;
+        var isUnlicensed = snapshot.Status != LicenseStatus.Active && !_isInitialLicenseSyncPending;
         HeaderBar.LicenseActionContent = BuildButtonContent("\uE72E", _strings.LicenseActivateButton, MutedForegroundBrush);
         HeaderBar.LicenseActionVisibility = isUnlicensed ? Visibility.Visible : Visibility.Collapsed;
         ModeSwitcher.IsEnabled = !isUnlicensed;
@@ -942,7 +942,7 @@ public sealed partial class ShellPage : Page
                 // decide whether to skip another foreground refresh.
                 _lastForcedLicenseCheckUtc = DateTimeOffset.UtcNow;
             }
-            StatusFooter.Text = _licenseSnapshot.Status == LicenseStatus.Valid
+            StatusFooter.Text = _licenseSnapshot.Status == LicenseStatus.Active
                 ? ActiveModeReadyStatus()
                 : _strings.StatusActivationRequired;
         }
@@ -977,7 +977,7 @@ public sealed partial class ShellPage : Page
         {
             _isInitialLicenseSyncPending = false;
             ApplyLicenseSnapshot(startupSnapshot);
-            StatusFooter.Text = _licenseSnapshot.Status == LicenseStatus.Valid
+            StatusFooter.Text = _licenseSnapshot.Status == LicenseStatus.Active
                 ? ActiveModeReadyStatus()
                 : _strings.StatusActivationRequired;
             _startupLicensePrepared = true;
@@ -990,7 +990,7 @@ public sealed partial class ShellPage : Page
             _isInitialLicenseSyncPending = false;
             ApplyLicenseSnapshot(refreshed);
             _lastForcedLicenseCheckUtc = DateTimeOffset.UtcNow;
-            StatusFooter.Text = _licenseSnapshot.Status == LicenseStatus.Valid
+            StatusFooter.Text = _licenseSnapshot.Status == LicenseStatus.Active
                 ? ActiveModeReadyStatus()
                 : _strings.StatusActivationRequired;
         }
@@ -998,7 +998,7 @@ public sealed partial class ShellPage : Page
         {
             _isInitialLicenseSyncPending = false;
             ApplyLicenseSnapshot(_licenseWorkflow.Load());
-            StatusFooter.Text = _licenseSnapshot.Status == LicenseStatus.Valid
+            StatusFooter.Text = _licenseSnapshot.Status == LicenseStatus.Active
                 ? ActiveModeReadyStatus()
                 : _strings.StatusActivationRequired;
         }
@@ -1054,7 +1054,7 @@ public sealed partial class ShellPage : Page
         {
             return snapshot.Status switch
             {
-                LicenseStatus.Valid => "Лицензия активна",
+                LicenseStatus.Active => "Лицензия активна",
                 LicenseStatus.Expired => "Лицензия истекла",
                 LicenseStatus.DeviceMismatch => "Лицензия для другого устройства",
                 LicenseStatus.Invalid when IsRefreshRequiredSnapshot(snapshot) => "Требуется проверка лицензии",
@@ -1065,7 +1065,7 @@ public sealed partial class ShellPage : Page
 
         return snapshot.Status switch
         {
-            LicenseStatus.Valid => "License active",
+            LicenseStatus.Active => "License active",
             LicenseStatus.Expired => "License expired",
             LicenseStatus.DeviceMismatch => "Wrong device license",
             LicenseStatus.Invalid when IsRefreshRequiredSnapshot(snapshot) => "License refresh required",
@@ -1185,7 +1185,7 @@ public sealed partial class ShellPage : Page
 
         // Without a Valid status or an access code there is nothing to refresh against.
         // Availability was already confirmed just above, so the action goes ahead.
-        if (_licenseSnapshot.Status != LicenseStatus.Valid || string.IsNullOrWhiteSpace(_licenseSnapshot.AccessCode))
+        if (_licenseSnapshot.Status != LicenseStatus.Active || string.IsNullOrWhiteSpace(_licenseSnapshot.AccessCode))
         {
             return true;
         }
@@ -1508,7 +1508,7 @@ public sealed partial class ShellPage : Page
     {
         // Archive actions need all three: a Valid licence, no running operation, and a finished
         // first sync.
-        var canUseArchive = _licenseSnapshot.Status == LicenseStatus.Valid && !_isArchiveOperationRunning && !_isInitialLicenseSyncPending;
+        var canUseArchive = _licenseSnapshot.Status == LicenseStatus.Active && !_isArchiveOperationRunning && !_isInitialLicenseSyncPending;
         CreateSidebar.AddFilesEnabled = canUseArchive;
         CreateSidebar.AddFolderEnabled = canUseArchive;
         // Clearing and creating also need at least one item in the list. Extracting needs an

@@ -134,7 +134,7 @@ public static class RustCoreLibrary
 
     private static void VerifyFingerprint(string libraryPath)
     {
-        const string expectedSha256 = "58A9DFF1858613B5BF97D8B191FA56D2E5EFBBD1F62F15AB5FABB8881B2DE343";
+        const string expectedSha256 = RustCoreLibraryFingerprint.ExpectedSha256;
 
         if (string.IsNullOrWhiteSpace(expectedSha256))
         {
