@@ -5,7 +5,6 @@ namespace GalneTro.Desktop.WinUI.Dialogs;
 
 [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2602")]
 [global::WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.Markup.IComponentConnector")]
-[global::WinRT.WinRTExposedType(typeof(global::WinRT.GalneTro_Desktop_WinUIVtableClasses.GalneTro_Desktop_WinUI_Dialogs_ExtractWindowWinRTTypeDetails))]
 public sealed partial class ArchiveProgressWindow: global::Microsoft.UI.Xaml.Window, global::Microsoft.UI.Xaml.Markup.IComponentConnector
 {
 [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2602")]private global::Microsoft.UI.Xaml.Controls.Grid RootGrid;

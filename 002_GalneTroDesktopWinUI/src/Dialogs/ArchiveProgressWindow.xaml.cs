@@ -214,7 +214,7 @@ public sealed partial class ArchiveProgressWindow : Window
             ArchiveOperationStage.Encrypting => _strings.ProgressStageEncrypting,
             ArchiveOperationStage.WritingArchive => _strings.ProgressStageWriting,
             ArchiveOperationStage.ReadingArchive => _strings.ProgressStageReading,
-            ArchiveOperationStage.Validating => _strings.ProgressStageValidating,
+            ArchiveOperationStage.ValidatingAccess => _strings.ProgressStageValidating,
             ArchiveOperationStage.Decrypting => _strings.ProgressStageDecrypting,
             ArchiveOperationStage.Extracting => _strings.ProgressStageExtracting,
             ArchiveOperationStage.Finalizing => _strings.ProgressStageFinalizing,
@@ -290,7 +290,7 @@ public sealed partial class ArchiveProgressWindow : Window
         {
             ArchiveOperationStage.Starting => (0.02d, 0.08d),
             ArchiveOperationStage.ReadingArchive => (0.08d, 0.20d),
-            ArchiveOperationStage.Validating => (0.20d, 0.36d),
+            ArchiveOperationStage.ValidatingAccess => (0.20d, 0.36d),
             ArchiveOperationStage.Decrypting => (0.36d, 0.62d),
             ArchiveOperationStage.Extracting => (0.62d, 0.94d),
             ArchiveOperationStage.Finalizing => (0.94d, 0.98d),

@@ -1,0 +1,29 @@
+using Microsoft.UI.Xaml.Controls;
+
+namespace GalneTro.Desktop.WinUI.Views.Shell.Components;
+
+public sealed partial class ShellSummaryCard : UserControl
+{
+    public ShellSummaryCard()
+    {
+        InitializeComponent();
+    }
+
+    public string Title
+    {
+        get => TitleTextBlock.Text;
+        set => TitleTextBlock.Text = value;
+    }
+
+    public string Status
+    {
+        get => StatusTextBlock.Text;
+        set => StatusTextBlock.Text = value;
+    }
+
+    public string Body
+    {
+        get => BodyTextBlock.Text;
+        set => BodyTextBlock.Text = value;
+    }
+}
