@@ -2,26 +2,19 @@ namespace GalneTro.Application.Licensing;
 
 /// <summary>
 /// The cache file. Version 3 keeps only CacheVersion, ProtectionKind and ProtectedPayload on disk;
-/// the other fields are filled from the decrypted payload, or read from a version 2 file.
+/// the inherited fields are filled from the decrypted payload, or read from a version 2 file.
 /// </summary>
-internal sealed class CurrentLicenseCacheDocument
+internal sealed class CurrentLicenseCacheDocument : CurrentLicenseProtectedCacheDocument
 {
     public int CacheVersion { get; set; }
     public string? ProtectionKind { get; set; }
     public string? ProtectedPayload { get; set; }
-    public string? Token { get; set; }
-    public string? AccessCode { get; set; }
-    public string? ServerUrl { get; set; }
-    public string? RefreshSession { get; set; }
-    public int? RefreshCounter { get; set; }
-    public long? LastRefreshUnixSeconds { get; set; }
-    public CurrentLicensePayloadDocument? Payload { get; set; }
 }
 
 /// <summary>
 /// The plaintext of ProtectedPayload.
 /// </summary>
-internal sealed class CurrentLicenseProtectedCacheDocument
+internal class CurrentLicenseProtectedCacheDocument
 {
     public string? Token { get; set; }
     public string? AccessCode { get; set; }
