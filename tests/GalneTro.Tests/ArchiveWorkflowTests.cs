@@ -48,6 +48,7 @@ public sealed class ArchiveWorkflowTests
 
         Assert.Matches("^[A-Z2-7]{32}$", secret);
         Assert.True(CurrentTotpService.Verify(secret, code));
-        Assert.False(CurrentTotpService.Verify(secret, "12345"));
+        Assert.False(CurrentTotpService.Verify(secret, ((int.Parse(code) + 1) % 1_000_000).ToString("D6")));
+        Assert.False(CurrentTotpService.Verify(CurrentTotpService.GenerateSecret(), code));
     }
 }
