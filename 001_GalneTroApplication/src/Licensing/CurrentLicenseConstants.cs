@@ -9,9 +9,9 @@ internal static class CurrentLicenseConstants
     /// RSA public key parts used to verify license data; the exponent below is 65537.
     /// </summary>
     private const string PublicKeyModulusHex = "cf3048c1e881059d90fec4be8c4e67cb613a6cbf61080169cdb415a728f5b5e6fbfe5ee1300d27d5d6b4c5a4bcaa219e5a939dd70f444e4ce415cd406d83f8858f93af50015bf2279cd41ee161ba3303966294f3652b0d5f960de684f5b8278930d41655153d5df64f96e3e431592cb029a79a66e595ee348a6a1b927b37d045c3861c53463a81b783484870818d8719a974cdf1de18a4eba83c7fa89bc6cd7f24aa8fa25ca57a41f4181699311a55fe885ae42c5ba4595f74814e06d780541550c7ff80d365c984b14db9ca43f0bd48f7e16e8df265798eb8e7eec26bd775f3db3d451b6c971f33215c0d4728f5658d54d4439bd37a0d70ba98627706590cc9";
-    private const string DefaultLicenseApiUrl = "https://license.vendor.example";
-    private static readonly string[] TrustedProductionHosts = ParseTrustedHosts("license.vendor.example");
-    private static readonly string[] TrustedProductionSpkiPinsSha256 = ParsePins("9808C06B417EC1541843B8E12DEAC608B683731EA66CE068DAD386B7E7487799");
+    private const string DefaultLicenseApiUrl = CurrentLicenseBuildConfig.DefaultServerUrl;
+    private static readonly string[] TrustedProductionHosts = ParseTrustedHosts(CurrentLicenseBuildConfig.TrustedProductionHosts);
+    private static readonly string[] TrustedProductionSpkiPinsSha256 = ParsePins(CurrentLicenseBuildConfig.TrustedProductionSpkiPinsSha256);
 
     private const string LocalAdminApiUrl = "http://127.0.0.1:4000";
     private const string LegacyLocalLicenseApiUrl = "http://127.0.0.1:8787";
