@@ -195,12 +195,6 @@ public sealed class CurrentArchiveWorkflowService : IArchiveWorkflowService
                           CurrentLicenseOperationBindings.ForDecryptPayload(body.Payload, secret, body.Box, aad, PayloadPurpose, keyfileSecret)))
                   ?? throw CoreUnavailable();
 
-        if (usedRecoveryCode)
-        {
-            // The recovery code is one-time: its hash leaves the archive once it has unlocked it.
-            WriteArchive(UnlockOperation, request.ArchivePath, envelope.HeaderJson, body);
-        }
-
         Report(progress, ArchiveOperationKind.Extract, ArchiveOperationStage.Extracting, totalBytes, monitor);
         var entries = NativeZipPackager.TryExtract(
                           zip,
@@ -208,6 +202,12 @@ public sealed class CurrentArchiveWorkflowService : IArchiveWorkflowService
                           Grant(UnlockOperation, CurrentLicenseOperationGrantKinds.ArchiveExtractZip,
                               CurrentLicenseOperationBindings.ForExtractZip(zip, request.OutputDirectory)))
                       ?? throw CoreUnavailable();
+
+        if (usedRecoveryCode)
+        {
+            // The recovery code is one-time: its hash leaves the archive once it has unlocked it.
+            WriteArchive(UnlockOperation, request.ArchivePath, envelope.HeaderJson, body);
+        }
 
         Report(progress, ArchiveOperationKind.Extract, ArchiveOperationStage.Finalizing, totalBytes, monitor);
         Report(progress, ArchiveOperationKind.Extract, ArchiveOperationStage.Completed, totalBytes, monitor);
