@@ -863,7 +863,7 @@ public sealed partial class ShellPage : Page
         HeaderBar.StatusTitle = LocalizeLicenseStatusTitle(snapshot);
         HeaderBar.StatusBody = LocalizeLicenseValidityText(snapshot);
         // While the first sync is pending, the gate and the activate button stay hidden even
-        // though the status is not Valid. Archive actions are still blocked, because
+        // though the status is not Active. Archive actions are still blocked, because
         // RefreshArchiveActionAvailability checks the pending flag separately.
         var isUnlicensed = snapshot.Status != LicenseStatus.Active && !_isInitialLicenseSyncPending;
         HeaderBar.LicenseActionContent = BuildButtonContent("\uE72E", _strings.LicenseActivateButton, MutedForegroundBrush);
@@ -1183,7 +1183,7 @@ public sealed partial class ShellPage : Page
             return false;
         }
 
-        // Without a Valid status or an access code there is nothing to refresh against.
+        // Without an Active status or an access code there is nothing to refresh against.
         // Availability was already confirmed just above, so the action goes ahead.
         if (_licenseSnapshot.Status != LicenseStatus.Active || string.IsNullOrWhiteSpace(_licenseSnapshot.AccessCode))
         {
@@ -1506,7 +1506,7 @@ public sealed partial class ShellPage : Page
 
     private void RefreshArchiveActionAvailability()
     {
-        // Archive actions need all three: a Valid licence, no running operation, and a finished
+        // Archive actions need all three: an Active licence, no running operation, and a finished
         // first sync.
         var canUseArchive = _licenseSnapshot.Status == LicenseStatus.Active && !_isArchiveOperationRunning && !_isInitialLicenseSyncPending;
         CreateSidebar.AddFilesEnabled = canUseArchive;
