@@ -53,11 +53,11 @@ public static class NativeLicenseTokenReader
         int? AttestationGeneration);
 
     public static LicensePayload? TryReadVerifiedPayload(string token) =>
-        ToPayload(TryCall((out nint r, out nint e) => LicenseNativeMethods.VerifyTokenJson(token, out r, out e)), token);
+        ToPayload(TryCallJson<PayloadDocument>((out nint r, out nint e) => LicenseNativeMethods.VerifyTokenJson(token, out r, out e)), token);
 
     public static LicensePayload? TryReadAuthorizedPayload(string token, string expectedHardwareId, string? expectedRequestNonce) =>
         ToPayload(
-            TryCall((out nint r, out nint e) => LicenseNativeMethods.AuthorizeTokenJson(
+            TryCallJson<PayloadDocument>((out nint r, out nint e) => LicenseNativeMethods.AuthorizeTokenJson(
                 token, expectedHardwareId, expectedRequestNonce ?? string.Empty, out r, out e)),
             token);
 
@@ -179,27 +179,20 @@ public static class NativeLicenseTokenReader
 
     private static long Seconds(DateTimeOffset? value) => value?.ToUnixTimeSeconds() ?? 0;
 
-    private static LicensePayload? ToPayload(string? json, string token)
-    {
-        if (json is null)
-        {
-            return null;
-        }
-
-        var document = JsonSerializer.Deserialize<PayloadDocument>(json, NativeInvoker.JsonOptions)
-                       ?? throw new InvalidOperationException("Rust license core returned an invalid payload.");
-        return new LicensePayload(
-            string.Equals(document.Plan, "pro", StringComparison.OrdinalIgnoreCase) ? LicensePlan.Pro : LicensePlan.Unknown,
-            document.HardwareId ?? string.Empty,
-            document.IssuedAt,
-            document.ExpiresAt,
-            document.RequestNonce,
-            document.RefreshCounter,
-            document.RefreshSessionHash,
-            document.AttestationSecretHash,
-            document.AttestationGeneration,
-            token);
-    }
+    private static LicensePayload? ToPayload(PayloadDocument? document, string token) =>
+        document is null
+            ? null
+            : new LicensePayload(
+                string.Equals(document.Plan, "pro", StringComparison.OrdinalIgnoreCase) ? LicensePlan.Pro : LicensePlan.Unknown,
+                document.HardwareId ?? string.Empty,
+                document.IssuedAt,
+                document.ExpiresAt,
+                document.RequestNonce,
+                document.RefreshCounter,
+                document.RefreshSessionHash,
+                document.AttestationSecretHash,
+                document.AttestationGeneration,
+                token);
 
     private static T? TryCallJson<T>(NativeCall call) where T : class => NativeInvoker.TryCallJson<T>(call, "license");
 
