@@ -6,25 +6,10 @@ namespace GalneTro.Application.Licensing;
 /// </summary>
 internal static class CurrentLicenseAttestationStore
 {
-    public static string? Load()
-    {
-        try
-        {
-            return File.Exists(CurrentLicenseConstants.LicenseAttestationFilePath)
-                ? CurrentLicenseCacheProtector.Unprotect(File.ReadAllText(CurrentLicenseConstants.LicenseAttestationFilePath))
-                : null;
-        }
-        catch
-        {
-            return null;
-        }
-    }
+    public static string? Load() => CurrentLicenseCacheProtector.LoadFile(CurrentLicenseConstants.LicenseAttestationFilePath);
 
-    public static void Save(string attestationSecret)
-    {
-        Directory.CreateDirectory(CurrentLicenseConstants.AppStateDirectory);
-        File.WriteAllText(CurrentLicenseConstants.LicenseAttestationFilePath, CurrentLicenseCacheProtector.Protect(attestationSecret));
-    }
+    public static void Save(string attestationSecret) =>
+        CurrentLicenseCacheProtector.SaveFile(CurrentLicenseConstants.LicenseAttestationFilePath, attestationSecret);
 
     public static void Clear()
     {

@@ -42,6 +42,28 @@ internal static class CurrentLicenseCacheProtector
         return Encoding.UTF8.GetString(plainBytes);
     }
 
+    /// <summary>
+    /// The unprotected text of a protected file; null when it is missing or does not unprotect on
+    /// this device.
+    /// </summary>
+    public static string? LoadFile(string path)
+    {
+        try
+        {
+            return File.Exists(path) ? Unprotect(File.ReadAllText(path)) : null;
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
+    public static void SaveFile(string path, string plaintext)
+    {
+        Directory.CreateDirectory(CurrentLicenseConstants.AppStateDirectory);
+        File.WriteAllText(path, Protect(plaintext));
+    }
+
     private static byte[] DeriveKey() =>
         HKDF.DeriveKey(
             HashAlgorithmName.SHA256,

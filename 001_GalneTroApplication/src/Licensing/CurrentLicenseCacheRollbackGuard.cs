@@ -35,26 +35,13 @@ internal static class CurrentLicenseCacheRollbackGuard
             Max(payload.IssuedAtUtc?.ToUnixTimeSeconds(), current?.IssuedAtUnixSeconds),
             Max(payload.RefreshCounter, current?.RefreshCounter),
             Max(payload.AttestationGeneration, current?.AttestationGeneration));
-        Directory.CreateDirectory(CurrentLicenseConstants.AppStateDirectory);
-        File.WriteAllText(
-            CurrentLicenseConstants.LicenseWatermarkFilePath,
-            CurrentLicenseCacheProtector.Protect(JsonSerializer.Serialize(watermark)));
+        CurrentLicenseCacheProtector.SaveFile(CurrentLicenseConstants.LicenseWatermarkFilePath, JsonSerializer.Serialize(watermark));
     }
 
-    private static Watermark? Load()
-    {
-        try
-        {
-            return File.Exists(CurrentLicenseConstants.LicenseWatermarkFilePath)
-                ? JsonSerializer.Deserialize<Watermark>(
-                    CurrentLicenseCacheProtector.Unprotect(File.ReadAllText(CurrentLicenseConstants.LicenseWatermarkFilePath)))
-                : null;
-        }
-        catch
-        {
-            return null;
-        }
-    }
+    private static Watermark? Load() =>
+        CurrentLicenseCacheProtector.LoadFile(CurrentLicenseConstants.LicenseWatermarkFilePath) is { } json
+            ? JsonSerializer.Deserialize<Watermark>(json)
+            : null;
 
     private static bool IsOlder<T>(T? value, T? watermark) where T : struct, IComparable<T> =>
         value is { } v && watermark is { } w && v.CompareTo(w) < 0;
