@@ -7,6 +7,7 @@
 // hardwareId, issuedAt, expiresAt, requestNonce, refreshCounter, refreshSessionHash,
 // attestationSecretHash, attestationGeneration). No private key for it is here: only the vendor's
 // licence server can sign a token that verifies.
+using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -396,8 +397,8 @@ internal static unsafe class LicenseExports
         byte[] payloadBytes, signature;
         try
         {
-            payloadBytes = Base64UrlDecode(parts[0]);
-            signature = Base64UrlDecode(parts[1]);
+            payloadBytes = Base64Url.DecodeFromChars(parts[0]);
+            signature = Base64Url.DecodeFromChars(parts[1]);
         }
         catch (FormatException)
         {
@@ -424,11 +425,5 @@ internal static unsafe class LicenseExports
         {
             throw new CoreException(Status.InvalidLicense, "The license token payload is malformed.");
         }
-    }
-
-    private static byte[] Base64UrlDecode(string value)
-    {
-        var base64 = value.Replace('-', '+').Replace('_', '/');
-        return Convert.FromBase64String(base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '='));
     }
 }

@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 using GalneTro.Application.Licensing;
@@ -20,13 +21,11 @@ public sealed class LicenseCoreTests
     private static string ForgeToken(DateTimeOffset issuedAt)
     {
         var payloadJson = $$"""{"plan":"pro","hardwareId":"{{CurrentLicenseHardwareIdProvider.GetHardwareId()}}","issuedAt":"{{issuedAt:O}}","requestNonce":"n"}""";
-        var encodedPayload = Base64Url(Encoding.UTF8.GetBytes(payloadJson));
+        var encodedPayload = Base64Url.EncodeToString(Encoding.UTF8.GetBytes(payloadJson));
         using var otherKey = RSA.Create(2048);
         var signature = otherKey.SignData(Encoding.UTF8.GetBytes(encodedPayload), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        return encodedPayload + "." + Base64Url(signature);
+        return encodedPayload + "." + Base64Url.EncodeToString(signature);
     }
-
-    private static string Base64Url(byte[] value) => Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     private static LicenseSnapshot Snapshot(LicenseStatus status, DateTimeOffset? issuedAt, string? accessCode) =>
         new(status, issuedAt is null ? null : new LicensePayload(LicensePlan.Pro, "HW", issuedAt, null, null, null, null, null, null, "t"), "s", "v", accessCode);
