@@ -951,9 +951,15 @@ public sealed partial class ShellPage : Page
             _isInitialLicenseSyncPending = false;
             // If the refresh fails, fall back to the locally stored snapshot, not to the startup
             // placeholder. The error text shown to the user goes through the workflow's
-            // normaliser.
+            // normaliser. Only one ContentDialog may be open at a time, so while another is still
+            // open (an earlier tick's error, for one) the footer alone reports the failure.
             ApplyLicenseSnapshot(_licenseWorkflow.Load());
             StatusFooter.Text = string.Format(_strings.StatusLicenseRefreshFailedFormat, exception.Message);
+            if (VisualTreeHelper.GetOpenPopupsForXamlRoot(XamlRoot).Any(popup => popup.Child is ContentDialog))
+            {
+                return;
+            }
+
             await ShowMessageAsync(
                 _strings.LicenseRefreshFailedTitle,
                 _licenseWorkflow.NormalizeServerError(exception));
