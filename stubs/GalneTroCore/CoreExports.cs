@@ -1,5 +1,5 @@
 // Stand-in for the product's native core `galnetro_core` (not in the repository and not to be had).
-// Written from the calls in 004_GalneTroInterop; compiled with NativeAOT into a shared library.
+// Written from the calls in GalneTro.Interop; compiled with NativeAOT into a shared library.
 // Strings cross as UTF-8; every string handed out is allocated here and freed by
 // galnetro_core_free_string. No exception leaves an export: each returns a NativeStatusCode value.
 //
