@@ -53,8 +53,8 @@ public sealed partial class ArchiveProgressWindow : Window
         ShellTextBundle strings,
         ArchiveOperationKind operationKind,
         string subjectPath,
-        Func<IProgress<ArchiveOperationProgress>, System.Threading.CancellationToken, Task<T>> operation,
-        System.Threading.CancellationToken cancellationToken = default)
+        Func<IProgress<ArchiveOperationProgress>, CancellationToken, Task<T>> operation,
+        CancellationToken cancellationToken = default)
     {
         // The owner is disabled only after the window is activated, and the finally block closes
         // the window, which re-enables the owner in OnClosed, whether the operation succeeds,

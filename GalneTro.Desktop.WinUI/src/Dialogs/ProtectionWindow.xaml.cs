@@ -34,7 +34,7 @@ public sealed partial class ProtectionWindow : Window
 
     private ProtectionWindow(ShellTextBundle strings, string suggestedLabel, nint ownerHwnd)
     {
-        this.InitializeComponent();
+        InitializeComponent();
         _strings = strings;
         _ownerHwnd = ownerHwnd;
         // Blank labels fall back to "archive" so the provisioning URI never has an empty account
@@ -45,18 +45,18 @@ public sealed partial class ProtectionWindow : Window
         TotpCodeTextBox.PlaceholderText = _strings.ConfirmSetupCodePlaceholder;
         // Not awaited: the QR image fills in after the window is shown, and the secret field is
         // assigned before the first await.
-        _ = this.GenerateNewSecretAsync();
+        _ = GenerateNewSecretAsync();
         TotpCheckBox.Checked += OnTotpToggled;
         TotpCheckBox.Unchecked += OnTotpToggled;
         PasswordBox.PasswordChanged += OnValidationInputChanged;
         ConfirmPasswordBox.PasswordChanged += OnValidationInputChanged;
         TotpCodeTextBox.TextChanged += OnValidationInputChanged;
-        this.Closed += OnClosed;
+        Closed += OnClosed;
         ConfigureWindowChrome();
         UpdateContinueEnabledState();
     }
 
-    public static async Task<CreateProtectionSelection?> ShowAsync(Microsoft.UI.Xaml.Window owner, ShellTextBundle strings, string suggestedLabel)
+    public static async Task<CreateProtectionSelection?> ShowAsync(Window owner, ShellTextBundle strings, string suggestedLabel)
     {
         // A null owner gives a zero handle, which the chrome helpers receive as is.
         var ownerHwnd = owner is null ? nint.Zero : WinRT.Interop.WindowNative.GetWindowHandle(owner);

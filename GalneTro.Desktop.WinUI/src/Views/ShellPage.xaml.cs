@@ -19,8 +19,6 @@ using Windows.Foundation;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
-using UiGridLength = Microsoft.UI.Xaml.GridLength;
-using UiGridUnitType = Microsoft.UI.Xaml.GridUnitType;
 
 namespace GalneTro.Desktop.WinUI.Views;
 
@@ -183,8 +181,8 @@ public sealed partial class ShellPage : Page
         {
             ColumnSpacing = 12
         };
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new UiGridLength(1, UiGridUnitType.Star) });
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new UiGridLength(1, UiGridUnitType.Star) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
         var downloadsBlock = BuildAboutInfoBlock(
             resources,
@@ -259,9 +257,9 @@ public sealed partial class ShellPage : Page
         {
             ColumnSpacing = 8
         };
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new UiGridLength(1, UiGridUnitType.Star) });
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new UiGridLength(1, UiGridUnitType.Star) });
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new UiGridLength(1, UiGridUnitType.Star) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
         var btc = BuildWalletCard(resources, "BTC", "bc1q7y7...2t5n8x");
         var eth = BuildWalletCard(resources, "ETH / USDT", "0x4A1E...A3B4C");
@@ -391,7 +389,7 @@ public sealed partial class ShellPage : Page
     {
         var panel = new StackPanel
         {
-            Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal,
+            Orientation = Orientation.Horizontal,
             Spacing = 8
         };
 
@@ -536,7 +534,7 @@ public sealed partial class ShellPage : Page
             return;
         }
 
-        var picker = new Windows.Storage.Pickers.FileOpenPicker();
+        var picker = new FileOpenPicker();
         picker.FileTypeFilter.Add("*");
         picker.SuggestedStartLocation = PickerLocationId.DocumentsLibrary;
         InitializePicker(picker);
@@ -565,7 +563,7 @@ public sealed partial class ShellPage : Page
             return;
         }
 
-        var picker = new Windows.Storage.Pickers.FolderPicker();
+        var picker = new FolderPicker();
         picker.FileTypeFilter.Add("*");
         picker.SuggestedStartLocation = PickerLocationId.DocumentsLibrary;
         InitializePicker(picker);
@@ -584,7 +582,7 @@ public sealed partial class ShellPage : Page
 
     private async Task<StorageFile?> PickArchiveSaveFileAsync()
     {
-        var picker = new Windows.Storage.Pickers.FileSavePicker
+        var picker = new FileSavePicker
         {
             SuggestedStartLocation = PickerLocationId.DocumentsLibrary,
             SuggestedFileName = BuildArchiveName(),
@@ -602,10 +600,10 @@ public sealed partial class ShellPage : Page
             return null;
         }
 
-        var picker = new Windows.Storage.Pickers.FileSavePicker
+        var picker = new FileSavePicker
         {
             SuggestedStartLocation = PickerLocationId.DocumentsLibrary,
-            SuggestedFileName = System.IO.Path.GetFileNameWithoutExtension(archiveFileName),
+            SuggestedFileName = Path.GetFileNameWithoutExtension(archiveFileName),
             DefaultFileExtension = ".a2k"
         };
         picker.FileTypeChoices.Add("GalneTro Keyfile", [".a2k"]);
@@ -720,7 +718,7 @@ public sealed partial class ShellPage : Page
         // so a folder gives its own name: "C:\Data\" gives "Data" and "C:\Docs\Report.pdf" gives
         // "Report". An empty list or two or more items give "archive".
         return _createItems.Count == 1
-            ? System.IO.Path.GetFileNameWithoutExtension(_createItems[0].TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar))
+            ? Path.GetFileNameWithoutExtension(_createItems[0].TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
             : "archive";
     }
 
@@ -1166,7 +1164,7 @@ public sealed partial class ShellPage : Page
         _licenseRefreshTimer.Start();
     }
 
-    private async void OnLicenseRefreshTimerTick(Microsoft.UI.Dispatching.DispatcherQueueTimer sender, object args)
+    private async void OnLicenseRefreshTimerTick(DispatcherQueueTimer sender, object args)
     {
         // Background refresh is skipped while an archive operation or the first sync is running. A
         // refresh during an operation could block the UI or change the state halfway through.
@@ -1316,7 +1314,7 @@ public sealed partial class ShellPage : Page
 
         try
         {
-            var picker = new Windows.Storage.Pickers.FileOpenPicker();
+            var picker = new FileOpenPicker();
             picker.FileTypeFilter.Add(".a2f");
             picker.SuggestedStartLocation = PickerLocationId.DocumentsLibrary;
             InitializePicker(picker);
@@ -1418,7 +1416,7 @@ public sealed partial class ShellPage : Page
         // name.
         OpenContent.ArchiveFormatValue = $"{inspection.Header.Format} v{(int)inspection.Header.Version}";
         OpenContent.TotpLabelValue = string.IsNullOrWhiteSpace(inspection.Header.TotpLabel) ? _strings.InspectionNotSet : inspection.Header.TotpLabel;
-        OpenContent.Subtitle = string.Format(_strings.InspectionHeaderReadFormat, System.IO.Path.GetFileName(inspection.ArchivePath));
+        OpenContent.Subtitle = string.Format(_strings.InspectionHeaderReadFormat, Path.GetFileName(inspection.ArchivePath));
         OpenContent.SummaryCardStatus = _strings.ArchivePathTitle;
         OpenContent.SummaryCardBody = inspection.ArchivePath;
         OpenContent.MigrationNoteBody = _strings.InspectionMigrationNote;
@@ -1430,10 +1428,10 @@ public sealed partial class ShellPage : Page
     {
         // GetDirectoryName returns null for a root path, in which case the Documents folder is
         // used. For example, "D:\x\a.a2f" extracts by default to "D:\x\a".
-        var archiveDirectory = System.IO.Path.GetDirectoryName(archivePath)
+        var archiveDirectory = Path.GetDirectoryName(archivePath)
             ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-        var baseName = System.IO.Path.GetFileNameWithoutExtension(archivePath);
-        return System.IO.Path.Combine(archiveDirectory, baseName);
+        var baseName = Path.GetFileNameWithoutExtension(archivePath);
+        return Path.Combine(archiveDirectory, baseName);
     }
 
     private string BuildProtectionSummary(ArchiveProtectionProfile protection)
