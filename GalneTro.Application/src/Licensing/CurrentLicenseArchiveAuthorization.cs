@@ -149,7 +149,7 @@ internal static class CurrentLicenseArchiveAuthorization
         GalneTro.Domain.Licensing.LicenseStatus status,
         string operation)
     {
-        // Statuses with no specific message, such as Unlicensed or Valid, fall back to the generic
+        // Statuses with no specific message, such as Unlicensed or Active, fall back to the generic
         // activation message.
         return status switch
         {

@@ -14,7 +14,7 @@ public static class ShellBootstrapFactory
         BuildInfo: AppBuildInfo.Current,
         CurrentLanguage: SupportedLanguage.English,
         LicenseSnapshot: new LicenseSnapshot(
-            Status: GalneTro.Domain.Licensing.LicenseStatus.Unlicensed,
+            Status: LicenseStatus.Unlicensed,
             Payload: null,
             StatusText: "Activation required",
             ValidityText: "No active license",

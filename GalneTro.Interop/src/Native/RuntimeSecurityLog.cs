@@ -1,5 +1,3 @@
-using GalneTro.Interop.Native;
-
 namespace GalneTro.Interop.Native;
 
 public static class RuntimeSecurityLog

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
-using GalneTro.Interop.Native;
 
 namespace GalneTro.Interop.Native;
 
