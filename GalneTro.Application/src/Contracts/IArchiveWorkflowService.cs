@@ -8,7 +8,7 @@ namespace GalneTro.Application.Contracts;
 public interface IArchiveWorkflowService
 {
     /// <summary>
-    /// 创建 KNCA 归档。
+    /// 创建 A2F 归档。
     /// </summary>
     /// <param name="request">创建请求。</param>
     /// <param name="progress">进度回调。</param>

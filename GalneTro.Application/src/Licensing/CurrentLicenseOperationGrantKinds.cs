@@ -26,7 +26,7 @@ internal static class CurrentLicenseOperationGrantKinds
     public const string ArchivePackagePaths = "archive.package.paths";
 
     /// <summary>
-    /// 解压 KNCA ZIP 负载授权凭据。
+    /// 解压 A2F ZIP 负载授权凭据。
     /// </summary>
     public const string ArchiveExtractZip = "archive.extract.zip";
 
