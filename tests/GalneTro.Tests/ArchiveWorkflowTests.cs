@@ -3,7 +3,7 @@ using GalneTro.Application.Archives;
 namespace GalneTro.Tests;
 
 /// <summary>
-/// Jobs 5-7 through CurrentArchiveWorkflowService: without an active licence each stops at the
+/// Create, open and extract through CurrentArchiveWorkflowService: without an active licence each stops at the
 /// licence check, whatever its inputs.
 /// </summary>
 public sealed class ArchiveWorkflowTests

@@ -8,7 +8,7 @@ using GalneTro.LicenseServer;
 namespace GalneTro.Tests;
 
 /// <summary>
-/// Jobs 2-4 through CurrentLicenseWorkflowService against the licence-server stand-in, which
+/// Activation, refresh and the cached state through CurrentLicenseWorkflowService against the licence-server stand-in, which
 /// refuses every request; the app is pointed at it through GALNETRO_LICENSE_API_URL.
 /// </summary>
 public sealed class LicenseWorkflowTests : IDisposable

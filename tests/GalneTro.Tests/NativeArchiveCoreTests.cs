@@ -6,8 +6,9 @@ using GalneTro.Interop.Archives;
 namespace GalneTro.Tests;
 
 /// <summary>
-/// Jobs 5-7 behind the licence check: the native-core front ends of 004, with grants in the form
-/// the core stand-in checks ("galnetro-grant/v1:{operationId}:{targetBinding}").
+/// Create, open and extract behind the licence check: the native-core front ends of
+/// GalneTro.Interop, with grants in the form the core stand-in checks
+/// ("galnetro-grant/v1:{operationId}:{targetBinding}").
 /// </summary>
 public sealed class NativeArchiveCoreTests
 {
